@@ -2,8 +2,6 @@ using System.Net;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Furion.DependencyInjection;
-using Furion.DynamicApiController;
-using Furion.FriendlyException;
 using Furion.HttpRemote;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
