@@ -473,7 +473,7 @@ namespace RenneVik.PushMessage.Huawei.Service
                 {
                     ["headers"] = new Dictionary<string, object>
                     {
-                        ["apns-priority"] = message.Priority == 1 ? "5" : "10"
+                        ["apns-priority"] = message.Priority == 1 ? "10" : "5"
                     }
                 };
 
