@@ -135,7 +135,7 @@ namespace RenneVik.PushMessage.Huawei.Tests
 
             AssertSent(await Run(push => push.SendAsync(new UnifiedPushMessage
             {
-                DeviceToken = "device-1", MessageType = PushMessageType.Data, Priority = 1, CustomData = new() { ["k"] = "v" }
+                DeviceToken = "device-1", MessageType = PushMessageType.Data, Priority = 1, Badge = 2, CustomData = new() { ["k"] = "v" }
             }), services: Capture));
             AssertSent(await Run(push => push.SendAsync(ToDevice), services: Capture));
 
@@ -143,6 +143,7 @@ namespace RenneVik.PushMessage.Huawei.Tests
             Assert.Null(data["notification"]);
             Assert.Null(data["android"]!["notification"]);
             Assert.Equal("HIGH", data["android"]!["urgency"]!.GetValue<string>());
+            Assert.Equal(-1, data["android"]!["collapse_key"]!.GetValue<int>());
             Assert.Equal("10", data["apns"]!["headers"]!["apns-priority"]!.GetValue<string>());
             Assert.Equal(1, data["apns"]!["payload"]!["aps"]!["content-available"]!.GetValue<int>());
 

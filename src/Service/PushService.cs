@@ -410,7 +410,7 @@ namespace RenneVik.PushMessage.Huawei.Service
                 }
 
                 // Android平台配置
-                androidMessage["collapse_key"] = message.Badge; // 消息折叠键（角标）
+                androidMessage["collapse_key"] = -1; // 消息折叠键（-1 表示缓存全部离线消息，不折叠）
                 // Only Priority 1 maps to HIGH. Any other value, including 0 or 2, gives NORMAL.
                 androidMessage["urgency"] = message.Priority == 1 ? "HIGH" : "NORMAL";
                 // A duration string in seconds, e.g. TimeToLive 86400 becomes "86400s".
@@ -559,7 +559,7 @@ namespace RenneVik.PushMessage.Huawei.Service
                         ["badge"] = message.Extras.GetValueOrDefault("badge") as string ?? "/badge.png",
                         ["tag"] = message.Extras.GetValueOrDefault("tag") as string,
                         ["data"] = message.CustomData,
-                        ["requireInteraction"] = message.Extras.ContainsKey("require-interaction"),
+                        ["requireInteraction"] = bool.TryParse(message.Extras.GetValueOrDefault("require-interaction")?.ToString(), out var requireInteraction) && requireInteraction,
                         ["silent"] = message.MessageType == PushMessageType.Silent
                     }
                 };
